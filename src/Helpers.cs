@@ -1,5 +1,3 @@
-using NAppUpdate.Framework.Utils;
-using DalvaRen.Helpers;
 using System;
 using System.Windows.Threading;
 

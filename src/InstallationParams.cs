@@ -31,6 +31,13 @@ namespace BrariNia
 		Cancel
     }
 
+	public enum Download
+	{
+		Success,
+		Cancelled,
+		Running
+	}
+
 	public enum Theme
 	{
 		Default,

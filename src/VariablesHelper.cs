@@ -2,7 +2,6 @@ using BrariNia.Models;
 using System.Windows;
 using System.Text.Json;
 using DalvaRen;
-using static DalvaRen.Enums;
 using Newtonsoft.Json;
 using Microsoft.Web.Administration;
 using System.Windows.Interop;

@@ -1,4 +1,3 @@
-using NAppUpdate;
 using DalvaRen;
 using BrariNia;
 using BrariNia.Modules.Messagebox;

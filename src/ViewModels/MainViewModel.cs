@@ -1,7 +1,5 @@
-using NAppUpdate.Framework;
 using Newtonsoft.Json;
 using Prism.Commands;
-using DalvaRen.Helpers;
 using BrariNia.Models;
 using BrariNia.Services;
 using System;

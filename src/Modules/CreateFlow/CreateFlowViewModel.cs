@@ -1,6 +1,5 @@
 using Microsoft.Web.Administration;
 using Prism.Commands;
-using BrariNia.Extensions;
 using BrariNia.Models;
 using BrariNia.Modules.Messagebox;
 using BrariNia.Modules.SelectVersionModule;

@@ -1,5 +1,4 @@
 using Prism.Commands;
-using BrariNia.Extensions;
 using BrariNia.Models;
 using BrariNia.Modules.Messagebox;
 using BrariNia.Services;
