@@ -75,7 +75,6 @@ namespace BrariNia.Services
 
         private List<Dictionary<string, object>> UpdateListJson(string key, object value, string jsonSegment, int collectionIndex)
         {
-            var currentJson = new List<Dictionary<string, object>>();
             var currentKeyValuePair = new Dictionary<string, object>();
             var jsonList = JsonSerializer.Deserialize<List<Dictionary<string, object>>>(jsonSegment);
 
@@ -122,8 +121,8 @@ namespace BrariNia.Services
             {
                 currentKeyValuePair[key] = value;
             }
-            currentJson.Add(currentKeyValuePair);
-            return currentJson;
+            // The edited element is changed in place, so the other entries stay as they were.
+            return jsonList;
         }
     }
 }

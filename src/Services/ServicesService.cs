@@ -93,9 +93,9 @@ namespace BrariNia.Services
             }
 
 
-            // The result is always true, even when install or start failed; callers learn the
-            // outcome only through the callback messages.
-            return true;
+            // True when the service was installed, even if it did not start; the callback tells
+            // which steps failed.
+            return installed;
         }
 
         public bool UnInstall(string serviceName, string displayName, Action<string> callback)
@@ -177,17 +177,17 @@ namespace BrariNia.Services
                     return false;
                 }
 
-                bool serviceStarted = await IsServiceStarted(service); //Checks state and waits if is transient state
-                // A service that does not reach Running within the wait returns false, so an
-                // already stopped service reports false here, not true.
-                if (!serviceStarted)
-                {
-                    return false;
-                }
-
+                // An already stopped service needs no wait. Otherwise a service that does not reach
+                // Running within the wait returns false.
                 if (service.Status == ServiceControllerStatus.Stopped)
                 {
                     return true;
+                }
+
+                bool serviceStarted = await IsServiceStarted(service); //Checks state and waits if is transient state
+                if (!serviceStarted)
+                {
+                    return false;
                 }
                 service.Stop();
                 // Stop only requests the stop; this polls until Stopped or about 60 seconds pass.
@@ -214,17 +214,17 @@ namespace BrariNia.Services
                     return false;
                 }
 
-                // Waits up to about 60 seconds for Stopped; a running service normally times out
-                // here and returns false.
+                // An already running service needs no wait. Otherwise this waits up to about 60
+                // seconds for Stopped.
+                if (service.Status == ServiceControllerStatus.Running)
+                {
+                    return true;
+                }
+
                 bool serviceStopped = await IsServiceStopped(service); //Checks state and waits if is transient state
                 if (!serviceStopped)
                 {
                     return false;
-                }
-
-                if (service.Status == ServiceControllerStatus.Running)
-                {
-                    return true;
                 }
 
                 // Start is not awaited to completion; true means the start was requested.

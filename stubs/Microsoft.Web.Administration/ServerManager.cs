@@ -69,7 +69,7 @@ namespace Microsoft.Web.Administration
         {
             if (this[name] != null) throw new ArgumentException($"Cannot add duplicate collection entry of type 'site' with unique key attribute 'name' set to '{name}'");
             var site = new Site { Name = name };
-            site.Bindings.Add(bindingProtocol, bindingInformation);
+            site.Bindings.Add(bindingInformation, bindingProtocol);
             site.Applications.Add("/", physicalPath);
             Items.Add(site);
             return site;

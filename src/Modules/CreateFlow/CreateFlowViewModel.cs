@@ -107,13 +107,11 @@ public sealed class CreateFlowViewModel : Bindable
 
             if (value != null)
             {
-                // The https check ignores case, but the lookup below compares exactly, so a
-                // binding whose protocol is spelled "HTTPS" passes the check while FirstOrDefault
-                // returns null.
+                // The https binding is found ignoring case, so "HTTPS" counts too.
                 if (this._selectedSite.Bindings.Any(b => string.Equals(b.Protocol, "https", StringComparison.OrdinalIgnoreCase)))
                 {
                     DisplaySSLWarning = false;
-                    var binding = this._selectedSite.Bindings.FirstOrDefault(b => b.Protocol == "https");
+                    var binding = this._selectedSite.Bindings.FirstOrDefault(b => string.Equals(b.Protocol, "https", StringComparison.OrdinalIgnoreCase));
                     Form!.Protocol = binding!.Protocol;
                     Form!.Host = binding!.Host;
                 }
@@ -468,24 +466,25 @@ public sealed class CreateFlowViewModel : Bindable
 
     bool CanCreate()
     {
+        // The command asks as soon as the view binds it, before Load has set a form.
+        if (_form == null) return false;
 
         var isSubscriptionIdValid = !string.IsNullOrWhiteSpace(_form.SubscriptionId) &&
             !string.IsNullOrWhiteSpace(_form.SubscriptionOID)
             && !string.IsNullOrWhiteSpace(_form.SubscriptionName) &&
             !string.IsNullOrWhiteSpace(_form.SubscriptionEmail);
 
-        // Any missing prerequisite returns true, and so does any operation other than Create. Only
-        // a fully filled create form depends on the subscription fields.
-        return string.IsNullOrEmpty(_form!.InstanceName) ||
+        // Any missing prerequisite disables Create. An upgrade needs the prerequisites alone; a
+        // create also needs the subscription fields.
+        return !(string.IsNullOrEmpty(_form!.InstanceName) ||
             !_form.ServiceUser.IsInitialized() ||
             !_form.Database.IsInitialized() ||
             !_form.Authorization.IsInitialized() ||
             !_form.ServiceBus.IsInitialized()
             || string.IsNullOrEmpty(this._form.InstallVersion)
             || this._createDisabled
-            || this.IllegalSiteName
-            || this.InstallOperation != InstallOperation.Create
-            ? true : isSubscriptionIdValid;
+            || this.IllegalSiteName)
+            && (this.InstallOperation != InstallOperation.Create || isSubscriptionIdValid);
     }
 
     void Create()
