@@ -58,6 +58,8 @@ namespace BrariNia.Services
                             }
                             else
                             {
+                                // A zip need not list its folders, as the backups Zip writes do not.
+                                Directory.CreateDirectory(Path.GetDirectoryName(outputFilePath));
                                 entry.ExtractToFile(outputFilePath);
                             }
                         }

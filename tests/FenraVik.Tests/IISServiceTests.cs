@@ -76,5 +76,21 @@ namespace FenraVik.Tests
             _iis.DeleteApplicationPool(app.ApplicationPoolName, messages.Add);
             Assert.StartsWith("No application pool", messages.Last());
         }
+
+        [Fact]
+        public async Task InvisionClientRunsUnderTheInstanceWithItsSettings()
+        {
+            var client = Directory.CreateDirectory(Path.Combine(_folder, "InVision", "prod", "Client")).FullName;
+            File.WriteAllText(Path.Combine(client, "appsettings.json"), "{}");
+            var settings = new List<KeyValuePair<string, object>> { new("ConnectionStrings:InvisionModel", "Data Source=db") };
+            Assert.False(_iis.ApplicationPoolExists("prod" + _site));
+
+            await _iis.CreateInvisionWebAppAsync(_site, "prod" + _site, m => { }, settings, "svc", "", client);
+
+            Assert.True(_iis.ApplicationPoolExists("prod" + _site));
+            Assert.True(_iis.ApplicationExists(_site, "prod" + _site));
+            Assert.Equal("prod" + _site, new ServerManager().Sites[_site].Applications["/prod" + _site].ApplicationPoolName);
+            Assert.Contains("Data Source=db", File.ReadAllText(Path.Combine(client, "appsettings.json")));
+        }
     }
 }
