@@ -49,8 +49,6 @@ namespace Microsoft.Web.Administration
     {
         protected readonly List<T> Items = new();
 
-        public int Count => Items.Count;
-
         public void Remove(T element) => Items.Remove(element);
 
         public IEnumerator<T> GetEnumerator() => Items.ToList().GetEnumerator();
@@ -138,7 +136,6 @@ namespace Microsoft.Web.Administration
     public sealed class ApplicationPool
     {
         public string Name { get; set; }
-        public string ManagedRuntimeVersion { get; set; } = "v4.0";
         public ApplicationPoolProcessModel ProcessModel { get; } = new();
         public ObjectState State { get; private set; } = ObjectState.Started;
 
