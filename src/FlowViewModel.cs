@@ -51,10 +51,6 @@ public sealed class FlowViewModel : Bindable
         set
         {
             SetProperty(ref _selectedFlowInstance, value, "SelectedFlowInstance");
-            UnInstallFlowCommand.RaiseCanExecuteChanged();
-            UpgradeFlowCommand.RaiseCanExecuteChanged();
-            StartCommand.RaiseCanExecuteChanged();
-            StopCommand.RaiseCanExecuteChanged();
             if (_selectedFlowInstance != null)
             {
                 // The started state comes from IIS only. It is read fresh from the service on each
@@ -63,6 +59,10 @@ public sealed class FlowViewModel : Bindable
                 SuffixSubpath = !string.IsNullOrWhiteSpace(_selectedFlowInstance.SiteNameSuffix) ? "/" + _selectedFlowInstance.SiteNameSuffix : string.Empty;
             }
             SetInVisionFlowInstances(SelectedFlowInstance?.Name);
+            UnInstallFlowCommand.RaiseCanExecuteChanged();
+            UpgradeFlowCommand.RaiseCanExecuteChanged();
+            StartCommand.RaiseCanExecuteChanged();
+            StopCommand.RaiseCanExecuteChanged();
         }
     }
     public string SuffixSubpath

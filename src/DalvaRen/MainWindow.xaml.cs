@@ -414,6 +414,7 @@ namespace DalvaRen
             // Add version info to instance
             MainViewModel.SelectedInVisionInstance.General.versionInfo = MainViewModel.GetVersionInfo(MainViewModel.SelectedInVisionInstance);
             MainViewModel.DataStore = _dataStoreService.UpdateInvisionInstance(MainViewModel.SelectedInVisionInstance);
+            MainViewModel.SelectedInVisionInstance = MainViewModel.DataStore.InVision.Instances.FirstOrDefault(i => i.instance == instance.instance);
             MainViewModel.SelectedInVisionInstanceFlowInstance = MainViewModel.SelectedInVisionInstance.Flow.Instance;
             MainViewModel.OperationStarted = false;
             DeactivateSpinner();
@@ -1208,6 +1209,7 @@ namespace DalvaRen
                     MainViewModel.SetSelectedInvisionInstanceVersion();
                     MainViewModel.SelectedInVisionInstance.General.versionInfo = MainViewModel.GetVersionInfo(MainViewModel.SelectedInVisionInstance);
                     MainViewModel.DataStore = _dataStoreService.UpdateInvisionInstance(MainViewModel.SelectedInVisionInstance);
+                    MainViewModel.SelectedInVisionInstance = MainViewModel.DataStore.InVision.Instances.FirstOrDefault(i => i.instance == selectedInVision.instance);
                     await AlterInstanceConfigurationsAsync(selectedInVision.instance);
                     await OnMessageReceived("Attempting to upgrade the database...");
                     string pathTools = Path.Combine(deploymentPath, "Tools", "InVisionCli");
@@ -1666,6 +1668,12 @@ namespace DalvaRen
 
             var data = PrepareInVisionData(Operation.Validate);
             var invisionMetaData = data.invisionMetaData;
+            if (data.errors.Any())
+            {
+                MainViewModel.EnableInVisionValidate = true;
+                LaunchMessagesDialog("Validation errors", data.errors);
+                return;
+            }
             ValidateInvisionVariables(invisionMetaData);
         }
 

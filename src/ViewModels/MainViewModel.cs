@@ -51,6 +51,7 @@ namespace BrariNia.ViewModels
         private bool _showSoftwareUpdateNotification = false;
         private string _softwareUpdateNotificationMessage;
         private string _downloadLatestUri;
+        private string _softwareFile;
 
         private ObservableCollection<Microsoft.Web.Administration.Site> _availableSites;
         private Microsoft.Web.Administration.Site _selectedSite;
@@ -307,7 +308,11 @@ namespace BrariNia.ViewModels
         }
         
         public string SoftwareLatestVersion { get; set; }
-        public string SoftwareFile { get; set; }
+        public string SoftwareFile
+        {
+            get => _softwareFile;
+            set => SetProperty(ref _softwareFile, value);
+        }
 
         public DelegateCommand ValidateInvisionInstallCommand { get; set; }
         public DelegateCommand InstallInvisionCommand { get; set; }

@@ -5,6 +5,7 @@
 //   systems/verification/{blobName}  Base64 MD5 of the package
 //   installationmanager/latest       {version, blobName} of the newest FenraVik release
 //   installationmanager/{file}       that release
+//   systems/{system}/download/latest the newest package in that system's Current folder (any case)
 // Packages lie in {folder}/{System}/{InstallType}/*.zip and releases in {folder}/installationmanager;
 // each version is read from its file name and each hash computed from its file. Anything else is a
 // 404 whose JSON body holds "status".
@@ -98,6 +99,12 @@ namespace StoreServer
                 {
                     Write(response, 200, "application/octet-stream", File.ReadAllBytes(file));
                 }
+                else if (segments.Length == 4 && segments[0] == "systems" && segments[2] == "download" && segments[3] == "latest"
+                    && (file = LatestPackage(segments[1])) != null)
+                {
+                    response.AddHeader("Content-Disposition", "attachment; filename=" + Path.GetFileName(file));
+                    Write(response, 200, "application/octet-stream", File.ReadAllBytes(file));
+                }
                 else
                 {
                     Write(response, 404, "application/json", JsonSerializer.SerializeToUtf8Bytes(new { status = 404, message = "Not found: " + context.Request.Url.AbsolutePath }));
@@ -130,6 +137,13 @@ namespace StoreServer
                 .Where(d => Path.GetFileName(d) != "installationmanager")
                 .SelectMany(d => Directory.GetFiles(d, Path.GetFileName(blobName), SearchOption.AllDirectories))
                 .FirstOrDefault();
+        }
+
+        private string LatestPackage(string system)
+        {
+            var folder = Directory.GetDirectories(_folder).FirstOrDefault(d => string.Equals(Path.GetFileName(d), system, StringComparison.OrdinalIgnoreCase));
+            var newest = folder == null ? null : Releases(Path.Combine(folder, "Current")).FirstOrDefault().Name;
+            return newest == null ? null : Path.Combine(folder, "Current", newest);
         }
 
         private static void WriteJson(HttpListenerResponse response, object value)
