@@ -194,7 +194,7 @@ namespace BrariNia.Services
                 //Copy all the files & Replaces any files with the same name
                 foreach (string newPath in Directory.EnumerateFiles(sourcePath, "*.*", SearchOption.AllDirectories))
                 {
-                    using (FileStream sourceStream = File.Open(newPath, FileMode.Open))
+                    using (FileStream sourceStream = File.Open(newPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         using (FileStream destinationStream = File.Create(Path.Combine(newPath.Replace(sourcePath, targetPath))))
                         {

@@ -30,6 +30,7 @@ namespace BrariNia.Services
                 // The file is created empty first so the load below has something to read.
                 if (!File.Exists(_pathFileName))
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_pathFileName));
                     File.WriteAllText(_pathFileName, JsonSerializer.Serialize(new Datastore()));
                 }
 
@@ -68,6 +69,7 @@ namespace BrariNia.Services
             {
                 if (!File.Exists(_pathFileName))
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(_pathFileName));
                     File.WriteAllText(_pathFileName, JsonSerializer.Serialize(new Datastore()));
                 }
 

@@ -28,7 +28,7 @@ namespace BrariNia.Services
                 }
 
                 DirectoryInfo dInfo = new DirectoryInfo(targetFolder);
-                FileSystemAccessRule fsa = new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow);
+                FileSystemAccessRule fsa = new FileSystemAccessRule("Users", FileSystemRights.ReadAndExecute, AccessControlType.Allow);
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
                 dSecurity.AddAccessRule(fsa);
                 dInfo.SetAccessControl(dSecurity);

@@ -46,6 +46,7 @@ namespace BrariNia.Services
 
                 // The one-day timeout keeps large packages from hitting the default HttpClient
                 // timeout of 100 seconds.
+                _httpClient?.Dispose();
                 _httpClient = new HttpClient { Timeout = TimeSpan.FromDays(1) };
 
                 // ResponseHeadersRead returns once the headers arrive, so the body is streamed in
@@ -61,6 +62,8 @@ namespace BrariNia.Services
             }
             catch (Exception)
             {
+                // A failed download is over too, so a later start runs again.
+                _isRunning = false;
                 throw;
             }
         }

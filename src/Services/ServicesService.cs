@@ -143,11 +143,11 @@ namespace BrariNia.Services
             try
             {
                 ServiceController[] allServices = ServiceController.GetServices();
-                // Services of the instance that are not installed are skipped silently.
+                // Services of the instance that are not installed or already stopped are skipped silently.
                 foreach (ServiceInstance s in instance.Services)
                 {
                     ServiceController service = allServices.FirstOrDefault(c => c.ServiceName == s.ShortName);
-                    if(service != null)
+                    if(service != null && service.Status != ServiceControllerStatus.Stopped)
                     {
                         // Waits up to about 60 seconds for the service to reach Running; a service
                         // that never starts is left alone.
@@ -250,7 +250,7 @@ namespace BrariNia.Services
                 foreach (ServiceInstance s in instance.Services)
                 {
                     ServiceController service = allServices.FirstOrDefault(c => c.ServiceName == s.ShortName);
-                    if (service != null)
+                    if (service != null && service.Status != ServiceControllerStatus.Running)
                     {
                         bool serviceStopped = await IsServiceStopped(service); //Checks state and waits if is transient state
                         if (serviceStopped)

@@ -27,7 +27,7 @@ namespace BrariNia.Services
                     var content = await response.Content.ReadAsStringAsync();
                     if (content != null)
                     {
-                        if (content.ToLower()?.Contains("status") == true) responseString = content.Substring(content.ToLower().IndexOf("status"), 11);
+                        if (content.ToLower()?.Contains("status") == true) responseString = content.Substring(content.ToLower().IndexOf("status"), Math.Min(11, content.Length - content.ToLower().IndexOf("status")));
                     }
                     if (responseString.Length > 15) responseString = responseString.Substring(0, 15);
                     throw new Exception($"Failed getting versions ({response.StatusCode}): {responseString}");
@@ -56,7 +56,7 @@ namespace BrariNia.Services
                     var content = await response.Content.ReadAsStringAsync();
                     if (content != null)
                     {
-                        if (content.ToLower()?.Contains("status") == true) responseString = content.Substring(content.ToLower().IndexOf("status"), 11);
+                        if (content.ToLower()?.Contains("status") == true) responseString = content.Substring(content.ToLower().IndexOf("status"), Math.Min(11, content.Length - content.ToLower().IndexOf("status")));
                     }
                     if (responseString.Length > 15) responseString = responseString.Substring(0, 15);
                     throw new Exception($"Failed getting latest version ({response.StatusCode}): {responseString}");

@@ -51,8 +51,8 @@ namespace BrariNia.Tools
         public override void Install(IDictionary stateSaver)
         {
             // The service executable path is taken from this value, so it must be set before
-            // base.Install runs.
-            Context.Parameters["assemblypath"] = _assemblyPath;
+            // base.Install runs; without a path of its own the context's value stays.
+            Context.Parameters["assemblypath"] = _assemblyPath ?? Context.Parameters["assemblypath"];
             base.Install(stateSaver);
         }
 

@@ -32,6 +32,9 @@ namespace FenraVik.Tests
         {
             var source = Directory.CreateDirectory(Path.Combine(_folder, "package", "anaxes")).FullName;
             File.WriteAllText(Path.Combine(source, "appsettings.json"), "{\"ConnectionStrings\":{\"FlowDb\":\"\"}}");
+            File.WriteAllText(Path.Combine(source, "Anaxes.dll"), "dll");
+            // A package file that another reader holds open is still copied.
+            using var reader = File.OpenRead(Path.Combine(source, "Anaxes.dll"));
             var settings = new List<KeyValuePair<string, object>> { new("ConnectionStrings:FlowDb", "Data Source=db") };
             var password = EncryptPassword.EncryptString(EncryptPassword.ToSecureString("pw"));
             return await _iis.CreateFlowWebAppAsync(_site, "anaxes", messages.Add, source, settings, "svc", password, suffix, Path.Combine(_folder, "Flow", _site, "Web", "anaxes"));

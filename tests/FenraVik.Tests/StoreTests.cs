@@ -120,6 +120,9 @@ namespace FenraVik.Tests
 
             var error = await Assert.ThrowsAsync<Exception>(() => download.StartDownload());
             Assert.Equal("Version does not exists any more, please upgrade your instance.", error.Message);
+            // A failed download is not left running: a second start tries again.
+            error = await Assert.ThrowsAsync<Exception>(() => download.StartDownload());
+            Assert.Equal("Version does not exists any more, please upgrade your instance.", error.Message);
         }
 
         [Fact]
