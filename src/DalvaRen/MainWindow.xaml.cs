@@ -176,7 +176,16 @@ namespace DalvaRen
         private void InvisionInstanceSave(object sender, ( string, string ) args)
         {
             var errors = new List<Item>();
-            var jsonData = JsonSerializer.Deserialize<InvisionMetaData>(args.Item2);
+            InvisionMetaData jsonData;
+            try
+            {
+                jsonData = JsonSerializer.Deserialize<InvisionMetaData>(args.Item2);
+            }
+            catch (JsonException e)
+            {
+                LaunchMessagesDialog("Errors", new List<Item> { new Item("json", e.Message), new Item("validationErrors", "Validation errors, not saved.") });
+                return;
+            }
             var instanceFromDatastore = MainViewModel.DataStore.InVision.Instances.FirstOrDefault(i => i.instance == args.Item1);       
             if (instanceFromDatastore.instance != jsonData.instance)
             {
@@ -322,9 +331,9 @@ namespace DalvaRen
                 Process.Start(Path.Combine(_installFilesFolder,MainViewModel.SoftwareFile));
                 Environment.Exit(0);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                LaunchMessagesDialog("Failed launching", new List<Item> { new Item("Error", ex.Message) });
             }
         }
 
@@ -749,12 +758,14 @@ namespace DalvaRen
                 }
                 this._filename = result.file;
             }
+            _upgradeRunning = false;
         }
 
         private void OnSelectVersionDialog_Closed(object sender, EventArgs e)
         {
             _dialog.Closed -= OnSelectVersionDialog_Closed;
             _dialog = null;
+            _upgradeRunning = false;
         }
 
 
@@ -1122,6 +1133,11 @@ namespace DalvaRen
             {
                 await OnMessageReceived(e.Message);
             }
+            finally
+            {
+                // Whether it ran, failed or was cancelled, this upgrade is over.
+                _upgradeRunning = false;
+            }
         }
 
         private async Task InstanceDoBetaUpgrade(object sender, EventArgs args)
@@ -1168,7 +1184,7 @@ namespace DalvaRen
             {
                 var selectedInVision = MainViewModel.SelectedInVisionInstance;
                 if (string.IsNullOrWhiteSpace(selectedInVision.Authentication.AzureAD.Client.scope) &&
-                    CheckIfVersionRequiresIt(MainViewModel.DownloadedInstallation,new Version(2025,7,0)))
+                    CheckIfVersionRequiresIt(Path.GetFileName(_filename),new Version(2025,7,0)))
                 {
                     throw new Exception("Scope for Exposed API is required. Add to configuration.");
                 }
@@ -1225,16 +1241,22 @@ namespace DalvaRen
                         Arguments = "/connection \"" + connectionString.Replace("\"", "\\\"") + "\" /upgrade-full /clipath \"" + pathTools + "\"",
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
+                    int exitCode;
                     using (var proc = new Process { StartInfo = startInfo })
                     {
                         proc.Start();
                         proc.WaitForExit();
+                        exitCode = proc.ExitCode;
                     }
                     string mvtFilePath = Path.Combine(deploymentPath, "Tools", "MVT", "mvtresult.json");
                     if (File.Exists(mvtFilePath))
                     {
                         string mvtResult = File.ReadAllText(mvtFilePath);
                         await OnMessageReceived(mvtResult);
+                    }
+                    if (exitCode != 0)
+                    {
+                        throw new Exception($"Upgrading the database failed (exit code {exitCode}).");
                     }
                     await OnMessageReceived("Upgrading the database completed.");
                     await OnMessageReceived("Starting up the new and upgraded instance...");
@@ -1250,7 +1272,7 @@ namespace DalvaRen
             }
             catch (Exception ex)
             {
-                this.Dispatcher.Invoke(() => { SetResult("UpgradeInVision", string.Format($"Failed upgrading. Ex={ex}")); });
+                this.Dispatcher.Invoke(() => { SetResult("UpgradeInVision", $"Failed upgrading. Ex={ex}"); });
                 DeactivateSpinner();
                 LaunchMessagesDialog("Failed upgrading", new List<Item> { new Item("error", "Failed upgrading. Ex=" + ex.Message) });
             }

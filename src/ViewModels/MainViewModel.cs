@@ -227,11 +227,11 @@ namespace BrariNia.ViewModels
             {
                 SetProperty(ref _dataStore, value);
                 // Refreshes the details text only when the selected instance still exists in the
-                // new store by its instance name. It serializes the old selected object, not the
-                // matching entry from the new store.
-                if (_dataStore != null && _dataStore.InVision.Instances.FirstOrDefault(i => i.instance == _selectedInvisionInstance?.instance) != null)
+                // new store by its instance name, from the matching entry of the new store.
+                var selected = _dataStore?.InVision.Instances.FirstOrDefault(i => i.instance == _selectedInvisionInstance?.instance);
+                if (selected != null)
                 {
-                    SelectedInVisionInstanceDetails = System.Text.Json.JsonSerializer.Serialize(_selectedInvisionInstance, new JsonSerializerOptions() { WriteIndented = true });
+                    SelectedInVisionInstanceDetails = System.Text.Json.JsonSerializer.Serialize(selected, new JsonSerializerOptions() { WriteIndented = true });
                 }
             }
         }
