@@ -693,9 +693,9 @@ public sealed class FlowViewModel : Bindable
                     process.Start();
                     process.BeginErrorReadLine();
                     process.BeginOutputReadLine();
-                    // This is a blocking wait on the calling thread until the tool exits. Any
+                    // The wait runs off the calling thread, so the status output still shows. Any
                     // failure to start or run the tool is only logged.
-                    process.WaitForExit();
+                    await Task.Run(() => process.WaitForExit());
                 }
                 catch (Exception ex)
                 {
@@ -1113,7 +1113,7 @@ public sealed class FlowViewModel : Bindable
         bool running = false;
         if (_invisionFlowInstances!=null)
         {
-            running = _invisionFlowInstances.Any(i => i.FlowInstance == SelectedFlowInstance?.Name);
+            running = _invisionFlowInstances.Any(i => string.Equals(i.FlowInstance, SelectedFlowInstance?.Name, StringComparison.OrdinalIgnoreCase));
         }
 
         return _selectedFlowInstance != null && _canStartUnInstall && !running;
@@ -1146,7 +1146,7 @@ public sealed class FlowViewModel : Bindable
 
             if (deleteWebsite)
             {
-                await Task.Run(() => _iisService.DeleteWebSite(flowInstance.Name, async (msg) => { await OnMessageReceived(msg); }));
+                await Task.Run(() => _iisService.DeleteWebSite(flowInstance.SiteName, async (msg) => { await OnMessageReceived(msg); }));
             }
             foreach (ServiceInstance? service in flowInstance.Services)
             {
@@ -1163,7 +1163,10 @@ public sealed class FlowViewModel : Bindable
             }
 
             var path = string.IsNullOrWhiteSpace(flowInstance.SiteNameSuffix) ? flowInstance.SiteName : Path.Combine(flowInstance.SiteName, flowInstance.SiteNameSuffix);
-            await Task.Run(() => _archiveService.DeleteFolderAndFiles(Path.Combine(_path, $"Flow", path)));
+            // Only the instance's own folders go: an instance without suffix shares its site
+            // folder with the suffixed instances of the same site.
+            await Task.Run(() => _archiveService.DeleteFolderAndFiles(Path.Combine(_path, $"Flow", path, $"Services")));
+            await Task.Run(() => _archiveService.DeleteFolderAndFiles(Path.Combine(_path, $"Flow", path, $"Web")));
             await SetStatusMessageAsync($"Flow Instance '{flowInstance.Name}' successfully uninstalled!", true);
 
             // The registry entry is kept during an upgrade because the same instance is written

@@ -124,10 +124,10 @@ public sealed class CreateFlowViewModel : Bindable
                         DisplaySSLWarning = true;
 
                         // Falls back to the first binding of any protocol; a site with no bindings
-                        // yields null here.
+                        // leaves no protocol and host.
                         var binding = this._selectedSite.Bindings.FirstOrDefault();
-                        Form!.Protocol = binding!.Protocol;
-                        Form!.Host = binding!.Host;
+                        Form!.Protocol = binding?.Protocol;
+                        Form!.Host = binding?.Host;
                     }
                 }
             }
@@ -339,7 +339,7 @@ public sealed class CreateFlowViewModel : Bindable
 
             if (string.IsNullOrWhiteSpace(selectedFlowInstance.Host) && protocolEndIndex > -1)
             {
-                selectedFlowInstance.Host = selectedFlowInstance.BaseUri.Substring(protocolEndIndex + 3).Replace("/", "");
+                selectedFlowInstance.Host = selectedFlowInstance.BaseUri.Substring(protocolEndIndex + 3).Split('/')[0];
             }
 
             // Upgrade returns early: no site selection and no version load happen on this path.
