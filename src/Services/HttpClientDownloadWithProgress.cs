@@ -44,9 +44,9 @@ namespace BrariNia.Services
                 _isRunning = true;
                 _cancelled = false;
 
+                _httpClient?.Dispose();
                 // The one-day timeout keeps large packages from hitting the default HttpClient
                 // timeout of 100 seconds.
-                _httpClient?.Dispose();
                 _httpClient = new HttpClient { Timeout = TimeSpan.FromDays(1) };
 
                 // ResponseHeadersRead returns once the headers arrive, so the body is streamed in

@@ -143,7 +143,8 @@ namespace BrariNia.Services
             try
             {
                 ServiceController[] allServices = ServiceController.GetServices();
-                // Services of the instance that are not installed or already stopped are skipped silently.
+                // Services of the instance that are not installed or already stopped are skipped
+                // silently.
                 foreach (ServiceInstance s in instance.Services)
                 {
                     ServiceController service = allServices.FirstOrDefault(c => c.ServiceName == s.ShortName);
