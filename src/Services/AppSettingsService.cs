@@ -95,13 +95,13 @@ namespace BrariNia.Services
             var keys = key.Split(':');
             if (keys.Length > 1)
             {
-                var collectionIndex_i = -1;
+                var nextCollectionIndex = -1;
                 var name = keys.First();
                 if (name.Contains("["))
                 {
                     var collectionIndexString = name.AsSpan().Slice(name.IndexOf("[") + 1).ToString();
                     collectionIndexString = collectionIndexString.AsSpan().Slice(0, collectionIndexString.IndexOf("]")).ToString();
-                    int.TryParse(collectionIndexString.ToString(), out collectionIndex_i);
+                    int.TryParse(collectionIndexString.ToString(), out nextCollectionIndex);
                     name = name.AsSpan().Slice(0, name.IndexOf("[")).ToString();
                 }
 
@@ -110,7 +110,7 @@ namespace BrariNia.Services
 
                 if (nextJsonSegment.StartsWith("["))
                 {
-                    currentKeyValuePair[name] = UpdateListJson(nextKey, value, nextJsonSegment, collectionIndex_i);
+                    currentKeyValuePair[name] = UpdateListJson(nextKey, value, nextJsonSegment, nextCollectionIndex);
                 }
                 else
                 {

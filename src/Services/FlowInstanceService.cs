@@ -15,7 +15,7 @@ namespace BrariNia.Services
         public async Task<(CreateTenantResult, List<Item>)> GetTenantId(
             string baseAddress,
             string suffix,
-            string subcriptionId,
+            string subscriptionId,
             string name,
             string adminUserName,
             string adminFullName,
@@ -33,7 +33,7 @@ namespace BrariNia.Services
                 {
                     Name = name,
                     AdminEmail = adminEmail,
-                    SubscriptionId = subcriptionId,
+                    SubscriptionId = subscriptionId,
                     AdminIdentityId = adminUserName,
                     AdminFullName = adminFullName
                 };

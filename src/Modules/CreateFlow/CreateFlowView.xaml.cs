@@ -37,7 +37,7 @@ namespace BrariNia.Modules.CreateFlow
             DatabaseUser.TextChanged += InputChanged;
             DatabaseServerName.TextChanged += InputChanged;
             DatabaseName.TextChanged += InputChanged;
-            Authorithy.TextChanged += AuthorityChanged;
+            Authority.TextChanged += AuthorityChanged;
             ClientId.TextChanged += ClientIdChanged;
             ClientSecret.TextChanged += ClientSecretChanged;
             Suffix.TextChanged += InputChanged;
@@ -110,7 +110,7 @@ namespace BrariNia.Modules.CreateFlow
         private void AuthorityChanged(object sender, TextChangedEventArgs e)
         {
             CheckIfCreateIsDisabled();
-            ViewModel.ShowAuthorityPlaceholder = Authorithy.Text.Length <= 0;
+            ViewModel.ShowAuthorityPlaceholder = Authority.Text.Length <= 0;
             ViewModel.CreateCommand.RaiseCanExecuteChanged();
         }
 

@@ -30,11 +30,11 @@ public sealed class CreateFlowViewModel : Bindable
         set => SetProperty(ref _installOperation, value);
     }
 
-    string _currenVersion;
+    string _currentVersion;
     public string CurrentVersion
     {
-        get => _currenVersion;
-        set => SetProperty(ref _currenVersion, value);
+        get => _currentVersion;
+        set => SetProperty(ref _currentVersion, value);
     }
 
     string _message;
