@@ -91,7 +91,7 @@ namespace DalvaRen
             }
             catch (Exception e)
             {
-                MessageBox.Show("Failed to check for upgrades. " + e.Message.ToString(), "Failure");
+                MessageBox.Show("Failed to check for upgrades. " + e.Message, "Failure");
             }
             try
             {
@@ -99,7 +99,7 @@ namespace DalvaRen
             }
             catch (Exception e)
             {
-                MessageBox.Show("Failed to initialize the application. " + e.Message.ToString(), "Failure");
+                MessageBox.Show("Failed to initialize the application. " + e.Message, "Failure");
                 Application.Current.Shutdown();
             }
             DownloadProgress.Loaded += DownloadProgress_Loaded;
@@ -207,69 +207,69 @@ namespace DalvaRen
             {
                 errors.Add(new Item("e5", "A database server must be specified."));
             }
-            if (string.IsNullOrWhiteSpace(jsonData.Database?.databaseServer?.ToString()))
+            if (string.IsNullOrWhiteSpace(jsonData.Database?.databaseServer))
             {
                 errors.Add(new Item("DatabaseServer", "Database server is missing"));
             }
-            if (string.IsNullOrWhiteSpace(jsonData.Database?.databaseName?.ToString()))
+            if (string.IsNullOrWhiteSpace(jsonData.Database?.databaseName))
             {
                 errors.Add(new Item("DatabaseName", "Database name is missing"));
             }
-            if (string.IsNullOrWhiteSpace(jsonData.General?.serviceUser?.ToString()))
+            if (string.IsNullOrWhiteSpace(jsonData.General?.serviceUser))
             {
                 errors.Add(new Item("ServiceUser", "Service User is missing"));
             }
-            if (string.IsNullOrWhiteSpace(jsonData.General?.serviceUserPassword?.ToString()))
+            if (string.IsNullOrWhiteSpace(jsonData.General?.serviceUserPassword))
             {
                 errors.Add(new Item("ServiceUser", "Service User Password is missing"));
             }
-            if (string.Equals(jsonData.EventBusSettings?.EventBusType?.ToString(), "AzureServiceBus", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(jsonData.EventBusSettings?.EventBusType, "AzureServiceBus", StringComparison.OrdinalIgnoreCase))
             {
-                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.BroadcastTopic?.ToString(), ""))
+                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.BroadcastTopic, ""))
                 {
                     errors.Add(new Item("BroadcastTopic", "Azure BroadcastTopic is missing"));
                 }
-                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.DispatcherQueue?.ToString(), ""))
+                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.DispatcherQueue, ""))
                 {
                     errors.Add(new Item("DispatcherQueue", "Azure DispatcherQueue is missing"));
                 }
-                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.WorkerQueue?.ToString(), ""))
+                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.WorkerQueue, ""))
                 {
                     errors.Add(new Item("WorkerQueue", "Azure WorkerQueue is missing"));
                 }
-                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.SystemWorkerQueue?.ToString(), ""))
+                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.SystemWorkerQueue, ""))
                 {
                     errors.Add(new Item("SystemWorkerQueue", "Azure SystemWorkerQueue is missing"));
                 }
-                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.SchedulerQueue?.ToString(), ""))
+                if (string.Equals(jsonData.EventBusSettings.AzureServiceBus?.SchedulerQueue, ""))
                 {
                     errors.Add(new Item("SchedulerQueue", "Azure SchedulerQueue is missing"));
                 }
             }
-            if (string.Equals(jsonData.Authentication?.AuthenticationType?.ToString(), "AzureAD", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(jsonData.Authentication?.AuthenticationType, "AzureAD", StringComparison.OrdinalIgnoreCase))
             {
-                if (string.Equals(jsonData.Authentication?.AzureAD?.Client?.clientId?.ToString(), ""))
+                if (string.Equals(jsonData.Authentication?.AzureAD?.Client?.clientId, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Client Id for Web-app missing"));
                 }
-                if (string.Equals(jsonData.Authentication?.AzureAD?.Client?.clientSecret?.ToString(), ""))
+                if (string.Equals(jsonData.Authentication?.AzureAD?.Client?.clientSecret, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Client Secret for Web-app missing"));
                 }
-                if (string.Equals(jsonData.Authentication?.AzureAD?.Client?.tenant?.ToString(), ""))
+                if (string.Equals(jsonData.Authentication?.AzureAD?.Client?.tenant, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Tenant Id for Web-app missing"));
                 }
-                if (string.Equals(jsonData.Authentication?.AzureAD?.Client?.scope?.ToString(), "") &&
+                if (string.Equals(jsonData.Authentication?.AzureAD?.Client?.scope, "") &&
                     CheckIfVersionRequiresIt(jsonData.General.versionInfo, new Version(2025, 7, 0)))
                 {
                     errors.Add(new Item("ClientId", "Exposed API Scope for Web-app missing"));
                 }
-                if (string.Equals(jsonData.Authentication?.AzureAD?.Designer?.clientId?.ToString(), ""))
+                if (string.Equals(jsonData.Authentication?.AzureAD?.Designer?.clientId, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Client Id for Designer missing"));
                 }
-                if (string.Equals(jsonData.Authentication?.AzureAD?.Designer?.redirectUri?.ToString(), ""))
+                if (string.Equals(jsonData.Authentication?.AzureAD?.Designer?.redirectUri, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Redirect for Designer missing"));
                 }
@@ -366,7 +366,7 @@ namespace DalvaRen
             {
                 if (e.AddedItems[0] is Theme)
                 {
-                    var theme = ((Theme)e.AddedItems[0]);
+                    var theme = (Theme)e.AddedItems[0];
                     string errorMessage = _themeServiceClient.SetTheme(theme);
                     if (!string.IsNullOrEmpty(errorMessage))
                     {
@@ -717,7 +717,7 @@ namespace DalvaRen
                         var versions = await _storeService.GetSystemVersionsAsync(_system, InstallType.Current);
                         if (!versions.Any())
                         {
-                            throw new Exception(String.Format($"No current releases found for system '{_system}'"));
+                            throw new Exception($"No current releases found for system '{_system}'");
                         }
                         file = versions.First().blobName;
                         var result = await DownloadPackageAsync(_system, InstallType.Current, file, false, true);
@@ -824,7 +824,7 @@ namespace DalvaRen
                     Directory.CreateDirectory(targetPath);
                 }
                 newFilename = Path.Combine(targetPath, dialog.SafeFileName);
-                File.Copy(dialog.FileName.ToString(), newFilename, true);
+                File.Copy(dialog.FileName, newFilename, true);
                 if (install)
                 {
                     HideOffline();
@@ -1021,7 +1021,7 @@ namespace DalvaRen
                 total = (total / 1024);
             }
             int progress = int.Parse(Math.Truncate(progressPercentage.Value).ToString());
-            DownloadText.Text = $"Downloading file '" + file + "'";
+            DownloadText.Text = "Downloading file '" + file + "'";
             DownloadProgress.Value = progress;
             DownloadProgressText.Text = $"{dl} {size} / {total} {size} ({progress} %)";
         }
@@ -1498,15 +1498,15 @@ namespace DalvaRen
                 errors.Add(new Item("FailedCheckingServices", e.Message));
             }
 
-            if (string.IsNullOrWhiteSpace(invisionMetaData.Database?.databaseServer?.ToString()))
+            if (string.IsNullOrWhiteSpace(invisionMetaData.Database?.databaseServer))
             {
                 errors.Add(new Item("DatabaseServer", "Database server is missing"));
             }
-            if (string.IsNullOrWhiteSpace(invisionMetaData.General?.serviceUser?.ToString()))
+            if (string.IsNullOrWhiteSpace(invisionMetaData.General?.serviceUser))
             {
                 errors.Add(new Item("ServiceUser", "Service User is missing"));
             }
-            if (string.IsNullOrWhiteSpace(invisionMetaData.General?.serviceUserPassword?.ToString()))
+            if (string.IsNullOrWhiteSpace(invisionMetaData.General?.serviceUserPassword))
             {
                 errors.Add(new Item("ServiceUser", "Service User Password is missing"));
             }
@@ -1514,53 +1514,53 @@ namespace DalvaRen
             {
                 errors.Add(new Item("FlowSubscriptionId", "Flow Tenant Id is missing"));
             }
-            if (string.Equals(invisionMetaData.EventBusSettings?.EventBusType?.ToString(), "AzureServiceBus", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(invisionMetaData.EventBusSettings?.EventBusType, "AzureServiceBus", StringComparison.OrdinalIgnoreCase))
             {
-                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.BroadcastTopic?.ToString(), ""))
+                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.BroadcastTopic, ""))
                 {
                     errors.Add(new Item("BroadcastTopic", "Azure BroadcastTopic is missing"));
                 }
-                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.DispatcherQueue?.ToString(), ""))
+                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.DispatcherQueue, ""))
                 {
                     errors.Add(new Item("DispatcherQueue", "Azure DispatcherQueue is missing"));
                 }
-                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.WorkerQueue?.ToString(), ""))
+                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.WorkerQueue, ""))
                 {
                     errors.Add(new Item("WorkerQueue", "Azure WorkerQueue is missing"));
                 }
-                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.SystemWorkerQueue?.ToString(), ""))
+                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.SystemWorkerQueue, ""))
                 {
                     errors.Add(new Item("SystemWorkerQueue", "Azure SystemWorkerQueue is missing"));
                 }
-                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.SchedulerQueue?.ToString(), ""))
+                if (string.Equals(invisionMetaData.EventBusSettings.AzureServiceBus?.SchedulerQueue, ""))
                 {
                     errors.Add(new Item("SchedulerQueue", "Azure SchedulerQueue is missing"));
                 }
             }
-            if (string.Equals(invisionMetaData.Authentication?.AuthenticationType?.ToString(), "AzureAD", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(invisionMetaData.Authentication?.AuthenticationType, "AzureAD", StringComparison.OrdinalIgnoreCase))
             {
-                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Client?.clientId?.ToString(), ""))
+                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Client?.clientId, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Client Id for Web-app missing"));
                 }
-                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Client?.clientSecret?.ToString(), ""))
+                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Client?.clientSecret, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Client Secret for Web-app missing"));
                 }
-                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Client?.tenant?.ToString(), ""))
+                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Client?.tenant, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Tenant Id for Web-app missing"));
                 }
-                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Client?.scope?.ToString(), "") &&
+                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Client?.scope, "") &&
                     CheckIfVersionRequiresIt(MainViewModel.DownloadedInstallation, new Version(2025, 7, 0)))
                 {
                     errors.Add(new Item("ClientId", "Exposed API Scope for Web-app missing"));
                 }
-                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Designer?.clientId?.ToString(), ""))
+                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Designer?.clientId, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Client Id for Designer missing"));
                 }
-                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Designer?.redirectUri?.ToString(), ""))
+                if (string.Equals(invisionMetaData.Authentication?.AzureAD?.Designer?.redirectUri, ""))
                 {
                     errors.Add(new Item("ClientId", "Azure AD Redirect for Designer missing"));
                 }
@@ -1710,7 +1710,6 @@ namespace DalvaRen
 
         private void AdjustUI(int rowSpan, Visibility visibility)
         {
-            var outputParent = (Grid)tabControl.Parent;
             Grid.SetRowSpan(tabControl, rowSpan);
             OutputGrid.Visibility = visibility;
         }

@@ -38,8 +38,7 @@ namespace BrariNia.Services
 
         private Dictionary<string, object> UpdateJson(string key, object value, string jsonSegment)
         {
-            var currentJson = new Dictionary<string, object>();
-            currentJson = JsonSerializer.Deserialize<Dictionary<string, object>>(jsonSegment);
+            var currentJson = JsonSerializer.Deserialize<Dictionary<string, object>>(jsonSegment);
 
             var keys = key.Split(':');
             if (keys.Length > 1)
@@ -50,11 +49,11 @@ namespace BrariNia.Services
                 {
                     var collectionIndexString = json.AsSpan().Slice(json.IndexOf("[") + 1).ToString();
                     collectionIndexString = collectionIndexString.AsSpan().Slice(0, collectionIndexString.IndexOf("]")).ToString();
-                    int.TryParse(collectionIndexString.ToString(), out collectionIndex);
+                    int.TryParse(collectionIndexString, out collectionIndex);
                     json = json.AsSpan().Slice(0, json.IndexOf("[")).ToString();
                 }
 
-                var nextKey = string.Join(':'.ToString(), keys.Skip(1));
+                var nextKey = string.Join(":", keys.Skip(1));
                 var nextJsonSegment = currentJson.ContainsKey(json) && currentJson[json] != null ? currentJson[json].ToString() : EmptyJson;
 
                 if (nextJsonSegment.StartsWith("["))
@@ -75,7 +74,7 @@ namespace BrariNia.Services
 
         private List<Dictionary<string, object>> UpdateListJson(string key, object value, string jsonSegment, int collectionIndex)
         {
-            var currentKeyValuePair = new Dictionary<string, object>();
+            Dictionary<string, object> currentKeyValuePair;
             var jsonList = JsonSerializer.Deserialize<List<Dictionary<string, object>>>(jsonSegment);
 
             if (jsonList == null || jsonList.Count <= 0)
@@ -101,11 +100,11 @@ namespace BrariNia.Services
                 {
                     var collectionIndexString = name.AsSpan().Slice(name.IndexOf("[") + 1).ToString();
                     collectionIndexString = collectionIndexString.AsSpan().Slice(0, collectionIndexString.IndexOf("]")).ToString();
-                    int.TryParse(collectionIndexString.ToString(), out nextCollectionIndex);
+                    int.TryParse(collectionIndexString, out nextCollectionIndex);
                     name = name.AsSpan().Slice(0, name.IndexOf("[")).ToString();
                 }
 
-                var nextKey = string.Join(':'.ToString(), keys.Skip(1));
+                var nextKey = string.Join(":", keys.Skip(1));
                 var nextJsonSegment = currentKeyValuePair.ContainsKey(name) && currentKeyValuePair[name] != null ? currentKeyValuePair[name].ToString() : EmptyJson;
 
                 if (nextJsonSegment.StartsWith("["))

@@ -392,7 +392,7 @@ namespace BrariNia.ViewModels
             if (File.Exists(corePathName))
             {
                 var pattern = @"^(\d+\.)(\d+\.)(\d+\.)(\d+)";
-                Match m = Regex.Match(System.Diagnostics.FileVersionInfo.GetVersionInfo(corePathName).ProductVersion.ToString(), pattern);
+                Match m = Regex.Match(System.Diagnostics.FileVersionInfo.GetVersionInfo(corePathName).ProductVersion, pattern);
                 if (m.Success)
                 {
                     instanceVersion = new Version(m.Value);
@@ -412,7 +412,7 @@ namespace BrariNia.ViewModels
             if (File.Exists(corePathName))
             {
                 var pattern = @"^(\d+\.)(\d+\.)(\d+\.)(\d+)";
-                Match m = Regex.Match(System.Diagnostics.FileVersionInfo.GetVersionInfo(corePathName).ProductVersion.ToString(), pattern);
+                Match m = Regex.Match(System.Diagnostics.FileVersionInfo.GetVersionInfo(corePathName).ProductVersion, pattern);
                 if (m.Success)
                 {
                     instanceVersion = new Version(m.Value);

@@ -377,8 +377,7 @@ public sealed class CreateFlowViewModel : Bindable
     {
         try
         {
-            var versions = new List<SystemEntity>();
-            versions = await _storeService.GetSystemVersionsAsync(PelrovanSystem.Flow, _selectedInstallType);
+            var versions = await _storeService.GetSystemVersionsAsync(PelrovanSystem.Flow, _selectedInstallType);
 
             var dic = new Dictionary<string, SystemEntity>();
 

@@ -61,8 +61,7 @@ public class SelectVersionViewModel : Bindable
     {
         try
         {
-            var versions = new List<SystemEntity>();
-            versions = await _storeService.GetSystemVersionsAsync(_system, _installType);
+            var versions = await _storeService.GetSystemVersionsAsync(_system, _installType);
 
             var dic = new Dictionary<string, SystemEntity>();
 
