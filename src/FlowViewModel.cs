@@ -356,9 +356,9 @@ public sealed class FlowViewModel : Bindable
             List<InvisionFlowInstance> flowinstances = new List<InvisionFlowInstance>();
             foreach (var instance in _instances)
             {
-                if (!string.IsNullOrWhiteSpace(instance?.Flow?.Instance?.ToString()) && string.Equals(instance.Flow.Instance.ToString(), flowInstance, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(instance?.Flow?.Instance) && string.Equals(instance.Flow.Instance, flowInstance, StringComparison.OrdinalIgnoreCase))
                 {
-                    flowinstances.Add(new InvisionFlowInstance(instance.instance?.ToString(), instance.Flow.Instance.ToString()));
+                    flowinstances.Add(new InvisionFlowInstance(instance.instance, instance.Flow.Instance));
                 }
             }
 
@@ -462,7 +462,7 @@ public sealed class FlowViewModel : Bindable
         _unzippedFolder = null;
         bool databaseCreated = false;
         // The display name is Site, or Site.SiteSuffix when a suffix is given. The instance name
-        // at 495 is built the same way, and the services and registry are keyed by it.
+        // below is built the same way, and the services and registry are keyed by it.
         RaiseActivateSpinner(form.Site + (!string.IsNullOrWhiteSpace(form.SiteSuffix) ? "." + form.SiteSuffix : string.Empty), installOperation);
         try
         {
@@ -475,8 +475,7 @@ public sealed class FlowViewModel : Bindable
             {
                 RaiseActivateDownloadProgress();
                 var storeUri = _storeUri + "systems/" + _form.InstallVersion;
-                DownloadResult res = await _downloadService.DownloadFileAsync(storeUri, flowFolder,_form.InstallVersion, async (msg) => { await OnMessageReceived(msg); }, OnProgress);
-                result = res;
+                result = await _downloadService.DownloadFileAsync(storeUri, flowFolder,_form.InstallVersion, async (msg) => { await OnMessageReceived(msg); }, OnProgress);
                 RaiseDeActivateDownloadProgress();
                 // A download failure is shown by Bytes being null, not by the Download status.
                 if (result.Bytes == null)
@@ -564,8 +563,7 @@ public sealed class FlowViewModel : Bindable
             // can only be read with that same key.
             if (string.IsNullOrWhiteSpace(_newFlowInstance.Encryption?.Key))
             {
-                var newEncryption = EncryptionService.Generate();
-                _newFlowInstance.Encryption = newEncryption;
+                _newFlowInstance.Encryption = EncryptionService.Generate();
             }
 
             // A Create always gets a new AES key and IV, even if the form or the step above
@@ -720,10 +718,7 @@ public sealed class FlowViewModel : Bindable
             // given the folder instead.
             await Task.Run(()=>_archiveService.DeleteFolderAndFiles(_unzippedFolder));
 
-            string successTitle = "Success";
-            var items = new List<Item>();
-            items.Add(new Item("InstallSuccess", $"Flow instance '{_newFlowInstance.Name}' {(installOperation == InstallOperation.Create ? "installed": "upgraded")} successfully."));
-            RaiseRequestLaunchMessageDialog(successTitle, items);
+            RaiseRequestLaunchMessageDialog("Success", new List<Item> { new Item("InstallSuccess", $"Flow instance '{_newFlowInstance.Name}' {(installOperation == InstallOperation.Create ? "installed": "upgraded")} successfully.") });
         }
         catch (Exception ex)
         {
@@ -735,10 +730,7 @@ public sealed class FlowViewModel : Bindable
                 // removed. The site itself stays in place.
                 await UnInstallFlowInstance(true, _newFlowInstance, installOperation, databaseCreated, false, _unzippedFolder);
             }
-            string failureTitle = "Failure";
-            var items = new List<Item>();
-            items.Add(new Item("InstallFailure", $"Flow instance '{_newFlowInstance?.Name ?? _form.InstanceName}' {installOperation.ToString().ToLower()} failed."));
-            RaiseRequestLaunchMessageDialog(failureTitle, items);
+            RaiseRequestLaunchMessageDialog("Failure", new List<Item> { new Item("InstallFailure", $"Flow instance '{_newFlowInstance?.Name ?? _form.InstanceName}' {installOperation.ToString().ToLower()} failed.") });
         }
         finally
         {
@@ -836,8 +828,8 @@ public sealed class FlowViewModel : Bindable
 
         var abafarPath = Path.Combine(_unzippedFolder, Abafar);
 
-        // Services go to Flow\Site[\SiteSuffix]\Services\<name>. The uninstall at 1025 deletes
-        // that same root.
+        // Services go to Flow\Site[\SiteSuffix]\Services\<name>. UnInstallFlowInstanceAsync
+        // deletes that same Services folder.
         var abafarTargetPath = Path.Combine(_path, $"Flow", string.IsNullOrWhiteSpace(_form.SiteSuffix) ? _form.Site : Path.Combine(_form.Site, _form.SiteSuffix), $"Services", Abafar);
         if (!await _archiveService.CopyFilesRecursivelyAsync(abafarPath, abafarTargetPath, async (msg) => { await OnMessageReceived(msg); }))
         {
