@@ -129,7 +129,7 @@ namespace DalvaRen
             MainViewModel.InvisionInstallStatusClear += (o, s) => TxtInvisionInstallOutput.Text = string.Empty;
             MainViewModel.UnInstallInvisionRequested += async (o, s) => await UnInstallInvisionRequestedAsync();
             MainViewModel.SelectedProductChanged += SelectedProductChanged;
-            MainViewModel.OutputStatusClear += (o, s) => powershellOutput.Text = string.Empty;
+            MainViewModel.OutputStatusClear += (o, s) => TxtOutput.Text = string.Empty;
             MainViewModel.ConnectFlowToInvision += ConnectFlowToInvision;
             MainViewModel.RequestCancelDownload += MainViewModel_RequestCancelDownload;
             MainViewModel.UpdateSoftware += async (o, s) => await MainViewModel_UpdateSoftware(o, s);
@@ -137,7 +137,7 @@ namespace DalvaRen
             MainViewModel.InstanceUpgrade += async (s, e) => await InstanceUpgradeAsync(s, e);
             MainViewModel.InstanceBetaUpgrade += async (s, e) => await InstanceDoBetaUpgrade(s, e);
             MainViewModel.CancelLaunch += (s, e) => { MainViewModel.OperationStarted = false; Launch.Visibility = Visibility.Collapsed; };
-            MainViewModel.Launch += LaunchAsync;
+            MainViewModel.Launch += LaunchSoftware;
             MainViewModel.DownloadLatestUri = _storeUri + "systems/invision/download/latest/";
             MainViewModel.SelectedSiteChanged += SelectedSiteChanged;
             MainViewModel.InvisionInstanceSave += InvisionInstanceSave;
@@ -173,20 +173,20 @@ namespace DalvaRen
             MainViewModel.CurrentTheme = Session.Theme;
         }
 
-        private void InvisionInstanceSave(object sender, ( string, string ) args)
+        private void InvisionInstanceSave(object sender, (string instance, string details) args)
         {
             var errors = new List<Item>();
             InvisionMetaData jsonData;
             try
             {
-                jsonData = JsonSerializer.Deserialize<InvisionMetaData>(args.Item2);
+                jsonData = JsonSerializer.Deserialize<InvisionMetaData>(args.details);
             }
             catch (JsonException e)
             {
                 LaunchMessagesDialog("Errors", new List<Item> { new Item("json", e.Message), new Item("validationErrors", "Validation errors, not saved.") });
                 return;
             }
-            var instanceFromDatastore = MainViewModel.DataStore.InVision.Instances.FirstOrDefault(i => i.instance == args.Item1);       
+            var instanceFromDatastore = MainViewModel.DataStore.InVision.Instances.FirstOrDefault(i => i.instance == args.instance);       
             if (instanceFromDatastore.instance != jsonData.instance)
             {
                 errors.Add(new Item("e1", "Can not change the instance name of an installation."));
@@ -324,7 +324,7 @@ namespace DalvaRen
             }
         }
 
-        private void LaunchAsync(object s, EventArgs e)
+        private void LaunchSoftware(object s, EventArgs e)
         {
             try
             {
@@ -337,22 +337,22 @@ namespace DalvaRen
             }
         }
 
-        private void UpdateChecked((bool, bool, string, string, string) result)
+        private void UpdateChecked((bool isReady, bool available, string description, string version, string file) result)
         {
-            if (!result.Item1)
+            if (!result.isReady)
             {
-                MainViewModel.SoftwareUpdateNotificationMessage = result.Item3;
-                MainViewModel.SoftwareHasUpdates = result.Item2;
+                MainViewModel.SoftwareUpdateNotificationMessage = result.description;
+                MainViewModel.SoftwareHasUpdates = result.available;
                 MainViewModel.SoftwareCheckSuccess = false;
                 return;
             }
-            MainViewModel.SoftwareHasUpdates = result.Item2;
-            if (result.Item2 == true)
+            MainViewModel.SoftwareHasUpdates = result.available;
+            if (result.available)
             {
 
-                MainViewModel.SoftwareLatestVersion = result.Item4;
-                MainViewModel.SoftwareFile = result.Item5;
-                MainViewModel.SoftwareUpdateNotificationMessage = result.Item3;
+                MainViewModel.SoftwareLatestVersion = result.version;
+                MainViewModel.SoftwareFile = result.file;
+                MainViewModel.SoftwareUpdateNotificationMessage = result.description;
                 MainViewModel.ShowSoftwareUpdateNotification = true;
                 return;
             }
@@ -1426,7 +1426,7 @@ namespace DalvaRen
             }
             else
             {
-                powershellOutput.Text = dt + " " + result + Environment.NewLine + powershellOutput.Text;
+                TxtOutput.Text = dt + " " + result + Environment.NewLine + TxtOutput.Text;
             }
         }
 

@@ -45,7 +45,7 @@ namespace BrariNia.Services
             }
         }
 
-        internal async Task GetLatestInstallationManagerVersionAsync(Action<(bool isReady, bool available, string description, string version, string downloadUrl)> callback, string currentVersion)
+        internal async Task GetLatestInstallationManagerVersionAsync(Action<(bool isReady, bool available, string description, string version, string file)> callback, string currentVersion)
         {
             try
             {

@@ -65,13 +65,13 @@ namespace FenraVik.Tests
         [InlineData("1.2.0.0", false)]
         public async Task UpdateCheckOffersOnlyANewerVersion(string currentVersion, bool offered)
         {
-            (bool isReady, bool available, string description, string version, string downloadUrl) result = default;
+            (bool isReady, bool available, string description, string version, string file) result = default;
 
             await new StoreService(_store.Uri).GetLatestInstallationManagerVersionAsync(r => result = r, currentVersion);
 
             Assert.True(result.isReady);
             Assert.Equal(offered, result.available);
-            Assert.Equal(offered ? "FenraVik.1.2.0.0.exe" : "", result.downloadUrl);
+            Assert.Equal(offered ? "FenraVik.1.2.0.0.exe" : "", result.file);
         }
 
         [Fact]
