@@ -303,7 +303,7 @@ public sealed class FlowViewModel : Bindable
         else
         {
             CopiedToClipboard = "";
-            ClipboardMessage = $"No data was copied";
+            ClipboardMessage = "No data was copied";
         }
         ShowToast = true;
         // Each copy restarts the 3-second timer, so the toast closes 3 seconds after the last
@@ -619,7 +619,7 @@ public sealed class FlowViewModel : Bindable
                 var path = string.IsNullOrWhiteSpace(_newFlowInstance.SiteNameSuffix) ? _newFlowInstance.SiteName : Path.Combine(_newFlowInstance.SiteName, _newFlowInstance.SiteNameSuffix);
                 // The backup name uses the minute, so two upgrades of the same instance within one
                 // minute write to the same file name.
-                await Task.Run(() => _archiveService.Zip(Path.Combine(_path, $"Flow", path), Path.Combine(_path, $"Flow", $"Backup", $"{path}.{DateTime.Now.ToString("yyyyMMddHHmm")}.zip"), async (msg) => { await SetStatusMessageAsync(msg); }));
+                await Task.Run(() => _archiveService.Zip(Path.Combine(_path, "Flow", path), Path.Combine(_path, "Flow", "Backup", $"{path}.{DateTime.Now.ToString("yyyyMMddHHmm")}.zip"), async (msg) => { await SetStatusMessageAsync(msg); }));
                 await UnInstallFlowInstance(true, currentInstance, installOperation);
             }
 
@@ -723,7 +723,7 @@ public sealed class FlowViewModel : Bindable
         catch (Exception ex)
         {
             await SetStatusMessageAsync($"Failed to {installOperation.ToString().ToLower()} Flow Instance '{_form.InstanceName}'! {ex}", true);
-            await SetStatusMessageAsync($"Rolling back...",true);
+            await SetStatusMessageAsync("Rolling back...",true);
             if (_newFlowInstance != null)
             {
                 // deleteWebsite is false, so only the applications, pools, services and files are
@@ -821,7 +821,7 @@ public sealed class FlowViewModel : Bindable
 
                 if (!granted)
                 {
-                    await SetStatusMessageAsync($"Unable to grant logon as a services - log on to the service manually.", true);
+                    await SetStatusMessageAsync("Unable to grant logon as a services - log on to the service manually.", true);
                 }
             }
         }
@@ -830,7 +830,7 @@ public sealed class FlowViewModel : Bindable
 
         // Services go to Flow\Site[\SiteSuffix]\Services\<name>. UnInstallFlowInstanceAsync
         // deletes that same Services folder.
-        var abafarTargetPath = Path.Combine(_path, $"Flow", string.IsNullOrWhiteSpace(_form.SiteSuffix) ? _form.Site : Path.Combine(_form.Site, _form.SiteSuffix), $"Services", Abafar);
+        var abafarTargetPath = Path.Combine(_path, "Flow", string.IsNullOrWhiteSpace(_form.SiteSuffix) ? _form.Site : Path.Combine(_form.Site, _form.SiteSuffix), "Services", Abafar);
         if (!await _archiveService.CopyFilesRecursivelyAsync(abafarPath, abafarTargetPath, async (msg) => { await OnMessageReceived(msg); }))
         {
             throw new Exception("Failed to publish Abafar.");
@@ -862,7 +862,7 @@ public sealed class FlowViewModel : Bindable
         }
 
         var rishiPath = Path.Combine(_unzippedFolder, Rishi);
-        var rishiTargetPath = Path.Combine(_path, $"Flow", string.IsNullOrWhiteSpace(_form.SiteSuffix) ? _form.Site : Path.Combine(_form.Site, _form.SiteSuffix), $"Services", Rishi);
+        var rishiTargetPath = Path.Combine(_path, "Flow", string.IsNullOrWhiteSpace(_form.SiteSuffix) ? _form.Site : Path.Combine(_form.Site, _form.SiteSuffix), "Services", Rishi);
         if (!await _archiveService.CopyFilesRecursivelyAsync(rishiPath, rishiTargetPath, async (msg) => { await OnMessageReceived(msg); }))
         {
             throw new Exception("Failed to publish Rishi.");
@@ -941,7 +941,7 @@ public sealed class FlowViewModel : Bindable
 
             if (exists)
             {
-                await SetStatusMessageAsync($"Database already exists, we're using it.", true);
+                await SetStatusMessageAsync("Database already exists, we're using it.", true);
                 return new(connectionString, false);
             }
 
@@ -979,16 +979,16 @@ public sealed class FlowViewModel : Bindable
     /// </summary>
     private async Task<FlowInstance> CreateWebApplicationsAsync(FlowInstance flowInstance, NewFlowInstanceForm form, string unzippedFolder, string databaseConnectionString, List<KeyValuePair<string, object>> appSettings)
     {
-        string folder = Path.Combine(_path, $"Flow", string.IsNullOrWhiteSpace(form.SiteSuffix) ? form.Site : Path.Combine(form.Site, form.SiteSuffix), $"Web", Anaxes);
+        string folder = Path.Combine(_path, "Flow", string.IsNullOrWhiteSpace(form.SiteSuffix) ? form.Site : Path.Combine(form.Site, form.SiteSuffix), "Web", Anaxes);
         ApplicationInstance applicationInstance = await _iisService.CreateFlowWebAppAsync(form.Site, Anaxes, async (msg) => { await OnMessageReceived(msg); }, Path.Combine(unzippedFolder, Anaxes), appSettings, form.ServiceUser.UserName, form.ServiceUser.EncryptedUserPassword, form.SiteSuffix, folder);
         flowInstance.Applications.Add(applicationInstance);
-        folder = Path.Combine(_path, $"Flow", string.IsNullOrWhiteSpace(form.SiteSuffix) ? form.Site : Path.Combine(form.Site, form.SiteSuffix), $"Web", Corellia);
+        folder = Path.Combine(_path, "Flow", string.IsNullOrWhiteSpace(form.SiteSuffix) ? form.Site : Path.Combine(form.Site, form.SiteSuffix), "Web", Corellia);
         applicationInstance = await _iisService.CreateFlowWebAppAsync(form.Site, Corellia, async (msg) => { await OnMessageReceived(msg); }, Path.Combine(unzippedFolder, Corellia), appSettings, form.ServiceUser.UserName, form.ServiceUser.EncryptedUserPassword, form.SiteSuffix, folder);
         flowInstance.Applications.Add(applicationInstance);
-        folder = Path.Combine(_path, $"Flow", string.IsNullOrWhiteSpace(form.SiteSuffix) ? form.Site : Path.Combine(form.Site, form.SiteSuffix), $"Web", Designer);
+        folder = Path.Combine(_path, "Flow", string.IsNullOrWhiteSpace(form.SiteSuffix) ? form.Site : Path.Combine(form.Site, form.SiteSuffix), "Web", Designer);
         applicationInstance = await _iisService.CreateFlowWebAppAsync(form.Site, Designer, async (msg) => { await OnMessageReceived(msg); }, Path.Combine(unzippedFolder, Designer), appSettings, form.ServiceUser.UserName, form.ServiceUser.EncryptedUserPassword, form.SiteSuffix, folder);
         flowInstance.Applications.Add(applicationInstance);
-        folder = Path.Combine(_path, $"Flow", string.IsNullOrWhiteSpace(form.SiteSuffix) ? form.Site : Path.Combine(form.Site, form.SiteSuffix), $"Web", Portal);
+        folder = Path.Combine(_path, "Flow", string.IsNullOrWhiteSpace(form.SiteSuffix) ? form.Site : Path.Combine(form.Site, form.SiteSuffix), "Web", Portal);
         applicationInstance = await _iisService.CreateFlowWebAppAsync(form.Site, Portal, async (msg) => { await OnMessageReceived(msg); }, Path.Combine(unzippedFolder, Portal), appSettings, form.ServiceUser.UserName, form.ServiceUser.EncryptedUserPassword, form.SiteSuffix, folder);
         flowInstance.Applications.Add(applicationInstance);
 
@@ -1157,8 +1157,8 @@ public sealed class FlowViewModel : Bindable
             var path = string.IsNullOrWhiteSpace(flowInstance.SiteNameSuffix) ? flowInstance.SiteName : Path.Combine(flowInstance.SiteName, flowInstance.SiteNameSuffix);
             // Only the instance's own folders go: an instance without suffix shares its site
             // folder with the suffixed instances of the same site.
-            await Task.Run(() => _archiveService.DeleteFolderAndFiles(Path.Combine(_path, $"Flow", path, $"Services")));
-            await Task.Run(() => _archiveService.DeleteFolderAndFiles(Path.Combine(_path, $"Flow", path, $"Web")));
+            await Task.Run(() => _archiveService.DeleteFolderAndFiles(Path.Combine(_path, "Flow", path, "Services")));
+            await Task.Run(() => _archiveService.DeleteFolderAndFiles(Path.Combine(_path, "Flow", path, "Web")));
             await SetStatusMessageAsync($"Flow Instance '{flowInstance.Name}' successfully uninstalled!", true);
 
             // The registry entry is kept during an upgrade because the same instance is written

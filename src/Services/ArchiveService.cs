@@ -185,7 +185,7 @@ namespace BrariNia.Services
         {
             try
             {
-                statusCallback($"Copying all source files to installation folder...");
+                statusCallback("Copying all source files to installation folder...");
                 Directory.CreateDirectory(targetPath);
                 //Now Create all of the directories
                 foreach (string dirPath in Directory.GetDirectories(sourcePath, "*", SearchOption.AllDirectories))

@@ -49,7 +49,7 @@ namespace BrariNia.Services
         {
             try
             {
-                var response = await _httpClient.GetAsync($"installationmanager/latest");
+                var response = await _httpClient.GetAsync("installationmanager/latest");
                 if (!response.IsSuccessStatusCode)
                 {
                     var responseString = string.Empty;
